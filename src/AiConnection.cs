@@ -134,7 +134,7 @@ public sealed class AiConnection : IDisposable {
                 HttpStatusCode.Unauthorized => "API-Key ungültig oder abgelaufen. Konfiguration prüfen.",
                 HttpStatusCode.Forbidden => "Zugriff nicht freigegeben. Projektberechtigungen und gegebenenfalls Europa-Freigabe prüfen.",
                 HttpStatusCode.NotFound => "Modell nicht verfügbar. Modellname und Zugriffsrechte prüfen.",
-                HttpStatusCode.TooManyRequests => "Nutzungslimit oder Guthabenlimit erreicht. Abrechnung prüfen oder später erneut versuchen.",
+                (HttpStatusCode)429 => "Nutzungslimit oder Guthabenlimit erreicht. Abrechnung prüfen oder später erneut versuchen.",
                 HttpStatusCode.BadRequest => "Anfrage nicht unterstützt. Modell muss strukturierte Textausgaben unterstützen; auch Kontextlänge prüfen.",
                 _ => "Dienst derzeit nicht verfügbar. Bitte später erneut versuchen."
             };

@@ -37,7 +37,7 @@ public sealed class LicenseService : IDisposable
     public static bool CredentialsValid(LicenseCredentials c) =>
         c.Email.Length <= 254 && System.Net.Mail.MailAddress.TryCreate(c.Email, out var a)
         && a.Address == c.Email
-        && Regex.IsMatch(c.Key, @"\AEDDA-[A-Z2-9]{4}-[A-Z2-9]{4}-[A-Z2-9]{4}\z");
+        && Regex.IsMatch(c.Key, @"\AQUAVARIO-[A-Z2-9]{4}-[A-Z2-9]{4}-[A-Z2-9]{4}\z");
 
     public async Task<LicenseState> ValidateAsync(CancellationToken token = default)
     {
@@ -54,7 +54,7 @@ public sealed class LicenseService : IDisposable
             // Server errors, 408 and 429 are treated as unreachable, so the offline grace period
             // applies instead of revoking the licence.
             if ((int)response.StatusCode >= 500 || response.StatusCode is
-                HttpStatusCode.RequestTimeout or HttpStatusCode.TooManyRequests)
+                HttpStatusCode.RequestTimeout or (HttpStatusCode)429)
                 return Offline(credentials);
             if (!response.IsSuccessStatusCode)
             {

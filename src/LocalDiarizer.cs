@@ -32,7 +32,7 @@ public sealed class LocalDiarizer
         // place is downloaded again instead of being trusted by size alone.
         if (File.Exists(path) && new FileInfo(path).Length == size)
         {
-            await using var existing = File.OpenRead(path);
+            using var existing = File.OpenRead(path);
             if (Convert.ToHexString(await SHA256.HashDataAsync(existing, token)) == expectedHash) return;
         }
         // A unique temporary name keeps concurrent downloads of the same model from writing into
@@ -44,10 +44,10 @@ public sealed class LocalDiarizer
             using var client = new HttpClient { Timeout = TimeSpan.FromMinutes(10) };
             using var response = await client.GetAsync(url, HttpCompletionOption.ResponseHeadersRead, token);
             response.EnsureSuccessStatusCode();
-            await using (var source = await response.Content.ReadAsStreamAsync(token))
-            await using (var destination = new FileStream(temp, FileMode.CreateNew, FileAccess.Write, FileShare.None))
+            using (var source = await response.Content.ReadAsStreamAsync(token))
+            using (var destination = new FileStream(temp, FileMode.CreateNew, FileAccess.Write, FileShare.None))
                 await source.CopyToAsync(destination, token);
-            await using (var check = File.OpenRead(temp))
+            using (var check = File.OpenRead(temp))
             {
                 // Size and hash are checked on the finished temporary file, so the final path only
                 // ever receives a verified model.

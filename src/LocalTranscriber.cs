@@ -132,8 +132,8 @@ public sealed class LocalTranscriber
             using var client = new HttpClient { Timeout = TimeSpan.FromMinutes(30) };
             using var response = await client.GetAsync("https://huggingface.co/ggerganov/whisper.cpp/resolve/5359861c739e955e79d9a303bcbc70fb988958b1/" + Path.GetFileName(modelPath), HttpCompletionOption.ResponseHeadersRead, token).ConfigureAwait(false);
             response.EnsureSuccessStatusCode();
-            await using var input = await response.Content.ReadAsStreamAsync(token).ConfigureAwait(false);
-            await using var output = new FileStream(temporaryPath, FileMode.CreateNew, FileAccess.Write, FileShare.None, 81920, useAsync: true);
+            using var input = await response.Content.ReadAsStreamAsync(token).ConfigureAwait(false);
+            using var output = new FileStream(temporaryPath, FileMode.CreateNew, FileAccess.Write, FileShare.None, 81920, useAsync: true);
             var buffer = new byte[81920]; long received = 0; int lastPercent = -1;
             using var hash = System.Security.Cryptography.IncrementalHash.CreateHash(System.Security.Cryptography.HashAlgorithmName.SHA256);
             for (int count; (count = await input.ReadAsync(buffer, token).ConfigureAwait(false)) > 0;)

@@ -24,7 +24,7 @@ public sealed record ReportOverview(
                     ("Unklarheiten", report.Unklarheiten)), "");
         }
 
-        return new(
+        return new ReportOverview(
             Join(("Kontaktgrund", report.Kontaktgrund), ("Frühere Krankheiten", report.FruehereKrankheiten),
                 ("Medikamente", report.Medikamente), ("Allergien", report.Allergien), ("Tabak", report.Tabak)),
             report.Befund, report.RR,

@@ -84,7 +84,7 @@ public sealed partial class UpdateService : IDisposable
             throw new InvalidDataException(
                 "Updateinformation ist zu groß."
             );
-        await using var stream = await response.Content
+        using var stream = await response.Content
             .ReadAsStreamAsync(timeout.Token);
         using MemoryStream buffer = new();
         var bytes = new byte[4096];
@@ -139,12 +139,12 @@ public sealed partial class UpdateService : IDisposable
                 throw new InvalidDataException(
                     "Die Updategröße stimmt nicht."
                 );
-            await using var input = await response.Content
+            using var input = await response.Content
                 .ReadAsStreamAsync(token);
             using var hash = IncrementalHash.CreateHash(
                 HashAlgorithmName.SHA256
             );
-            await using var file = new FileStream(
+            using var file = new FileStream(
                 path,
                 FileMode.CreateNew,
                 FileAccess.Write,

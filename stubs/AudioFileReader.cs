@@ -1,0 +1,2 @@
+// TEMPORARY placeholder (issue 6 replaces it).
+namespace NAudio.Wave { public sealed class AudioFileReader : ISampleProvider, IDisposable { public AudioFileReader(string path) => throw new NotImplementedException(); public WaveFormat WaveFormat => throw new NotImplementedException(); public TimeSpan TotalTime => TimeSpan.Zero; public int Read(float[] buffer, int offset, int count) => 0; public void Dispose() { } } }

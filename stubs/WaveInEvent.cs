@@ -1,0 +1,2 @@
+// TEMPORARY placeholder (issue 6 replaces it).
+namespace NAudio.Wave { public sealed class WaveInEvent : IWaveIn { public int DeviceNumber { get; set; } public WaveFormat WaveFormat { get; set; } = new(44100, 16, 1); public int BufferMilliseconds { get; set; } public event EventHandler<WaveInEventArgs>? DataAvailable; public event EventHandler<StoppedEventArgs>? RecordingStopped; public void StartRecording() { } public void StopRecording() { RecordingStopped?.Invoke(this, new StoppedEventArgs()); } public void Dispose() { _ = DataAvailable; } } }
