@@ -31,10 +31,9 @@ public static class MedicationPlacement {
             bool Has(string text) => Regex.IsMatch(text, pattern, RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
             if (!Has(history) || !prescriptions.Any(Has)) continue;
             var allPassageSources = sources.Where(Has).ToArray();
-            // Skips the name when every passage mentioning it is a prescription with no hint of
-            // prior intake ("bisher", "seit ..."); only a name seen outside pure prescriptions is
-            // reported.
-            if (!allPassageSources.Any(s => !IsNewPrescription(s) || Regex.IsMatch(s,
+            // Skips the name when any passage mentioning it is no prescription or hints at prior
+            // intake ("bisher", "seit ..."); only a name seen in pure prescriptions is reported.
+            if (allPassageSources.Any(s => !IsNewPrescription(s) || Regex.IsMatch(s,
                     @"\bbisher\b|\bbereits\b|\bfrüher\b|\bnehme\b|eingenommen|seit\s+\w+", RegexOptions.IgnoreCase))) continue;
             yield return $"Das nur neu verordnete Medikament '{name}' gehört ausschließlich in Therapie. Aus allen Anamneseabschnitten entfernen; Verordnung samt Dosis, Dauer und Bedingungen in Therapie erhalten. Keine bestehende Einnahme erfinden.";
         }
