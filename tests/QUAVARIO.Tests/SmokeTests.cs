@@ -1,7 +1,0 @@
-namespace QUAVARIO.Tests;
-
-public class SmokeTests
-{
-    [Fact]
-    public void Placeholder() => Assert.True(true);
-}
