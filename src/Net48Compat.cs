@@ -51,7 +51,7 @@ internal static class Net48Compat
 
     extension(MailAddress)
     {
-        public static bool TryCreate(string address, out MailAddress? result)
+        public static bool TryCreate(string address, [System.Diagnostics.CodeAnalysis.NotNullWhen(true)] out MailAddress? result)
         {
             try { result = new MailAddress(address); return true; }
             catch (FormatException) { result = null; return false; }
