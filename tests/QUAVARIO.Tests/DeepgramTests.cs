@@ -54,11 +54,6 @@ public class DeepgramTests
             Assert.Throws<InvalidDataException>(() => DeepgramTranscriber.Parse(bad, track, true));
     }
 
-    sealed class Handler(Func<HttpRequestMessage, HttpResponseMessage> reply) : HttpMessageHandler
-    {
-        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken token) => Task.FromResult(reply(request));
-    }
-
     [Fact]
     public async Task TranscribeAsyncThroughHandler()
     {
@@ -68,7 +63,7 @@ public class DeepgramTests
         try
         {
             string? seen = null;
-            using var ok = new DeepgramTranscriber(Settings(), new Handler(r =>
+            using var ok = new DeepgramTranscriber(Settings(), new ReplyHandler(r =>
             {
                 seen = $"{r.Headers.Authorization} {r.Content!.Headers.ContentType} {r.Content.ReadAsByteArrayAsync().Result.Length} {r.RequestUri}";
                 return new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent(Reply(Utterance(0, 1, "Guten Tag", 2))) };
@@ -78,11 +73,11 @@ public class DeepgramTests
             Assert.Equal(("Guten Tag", 2, track), (turn.Text, turn.Speaker, turn.TrackId));
             Assert.Equal("Token dg-test audio/wav 4 " + DeepgramTranscriber.Endpoint(Settings(), false, true), seen);
 
-            using var refused = new DeepgramTranscriber(Settings(), new Handler(_ => new HttpResponseMessage((HttpStatusCode)402)));
+            using var refused = new DeepgramTranscriber(Settings(), new ReplyHandler(_ => new HttpResponseMessage((HttpStatusCode)402)));
             var error = await Assert.ThrowsAsync<InvalidOperationException>(() => refused.TranscribeAsync(track, wav, false, null, CancellationToken.None));
             Assert.Equal(DeepgramTranscriber.Failure(402), error.Message);
 
-            using var offline = new DeepgramTranscriber(Settings(), new Handler(_ => throw new HttpRequestException("weg")));
+            using var offline = new DeepgramTranscriber(Settings(), new ReplyHandler(_ => throw new HttpRequestException("weg")));
             error = await Assert.ThrowsAsync<InvalidOperationException>(() => offline.TranscribeAsync(track, wav, false, null, CancellationToken.None));
             Assert.Contains("nicht erreichbar", error.Message);
         }

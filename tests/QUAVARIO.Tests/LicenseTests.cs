@@ -10,17 +10,7 @@ public class LicenseTests : IDisposable
     readonly LicenseCredentials good = new("praxis@example.org", "QUAVARIO-AB2C-DE3F-GH4J");
     public void Dispose() { if (Directory.Exists(dir)) Directory.Delete(dir, true); }
 
-    sealed class Handler(Func<HttpRequestMessage, HttpResponseMessage> reply) : HttpMessageHandler
-    {
-        public List<HttpRequestMessage> Requests { get; } = [];
-        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken token)
-        {
-            Requests.Add(request);
-            return Task.FromResult(reply(request));
-        }
-    }
-
-    LicenseState Check(LicenseStore store, Handler handler)
+    LicenseState Check(LicenseStore store, ReplyHandler handler)
     {
         using var service = new LicenseService(store, handler);
         return service.ValidateAsync().GetAwaiter().GetResult();
@@ -30,7 +20,7 @@ public class LicenseTests : IDisposable
     public void MalformedCredentialsAreRefusedWithoutAskingTheServer()
     {
         var store = new LicenseStore(dir);
-        var handler = new Handler(_ => throw new InvalidOperationException("must not be called"));
+        var handler = new ReplyHandler(_ => throw new InvalidOperationException("must not be called"));
         Assert.Contains("Konfiguration → QUAVARIO-Lizenz", Check(store, handler).Message);
         foreach (var bad in new LicenseCredentials[] { new("praxis@example.org", "QUAVARIO-ab2c-DE3F-GH4J"),
                      new("praxis@example.org", good.Key + "\n"), new("Praxis <praxis@example.org>", good.Key) })
@@ -51,7 +41,7 @@ public class LicenseTests : IDisposable
         store.SaveCredentials(good);
         var now = DateTimeOffset.UtcNow;
         store.SaveCache(new LicenseCache(good, now, now.AddDays(30), now));
-        var handler = new Handler(_ => new HttpResponseMessage((HttpStatusCode)status)
+        var handler = new ReplyHandler(_ => new HttpResponseMessage((HttpStatusCode)status)
         { Content = new StringContent(body, System.Text.Encoding.UTF8, "application/json") });
 
         var state = Check(store, handler);
@@ -67,7 +57,7 @@ public class LicenseTests : IDisposable
     {
         var store = new LicenseStore(dir);
         store.SaveCredentials(good);
-        var state = Check(store, new Handler(_ => throw new HttpRequestException("Verbindung abgelehnt")));
+        var state = Check(store, new ReplyHandler(_ => throw new HttpRequestException("Verbindung abgelehnt")));
         Assert.False(state.Valid);
         Assert.Contains("Lizenzserver nicht erreichbar", state.Message);
     }

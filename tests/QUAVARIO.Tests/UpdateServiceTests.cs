@@ -12,11 +12,6 @@ public class UpdateServiceTests
     static readonly string PackageHash = BitConverter.ToString(SHA256.Create().ComputeHash(Package)).Replace("-", "");
     const string PackageUrl = "https://updates.example/QUAVARIO.msi";
 
-    sealed class Handler(Func<HttpRequestMessage, HttpResponseMessage> answer) : HttpMessageHandler
-    {
-        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken token) => Task.FromResult(answer(request));
-    }
-
     static byte[] Der(byte tag, params byte[][] parts)
     {
         var body = parts.SelectMany(part => part).ToArray();
@@ -42,7 +37,7 @@ public class UpdateServiceTests
     }
 
     static UpdateService Service(Func<HttpRequestMessage, HttpResponseMessage>? answer = null) =>
-        new(new Handler(answer ?? (_ => new HttpResponseMessage(HttpStatusCode.NotFound))), PublicPem());
+        new(new ReplyHandler(answer ?? (_ => new HttpResponseMessage(HttpStatusCode.NotFound))), PublicPem());
 
     [Fact]
     public void ManifestSignedWithTheKeyIsAcceptedAndATamperedOneRefused()
