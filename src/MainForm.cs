@@ -452,7 +452,7 @@ public sealed class MainForm : Form
             doc.LiveDraft = LiveTextFormatter.Format(liveText);
             AdoptTranscript(doc.LiveDraft, "Live-Erkennung · " + settings.SpeechProvider);
         }
-        try { caseStore.Save(doc); }
+        try { ReadCase(); caseStore.Save(doc); }
         catch (Exception ex) { ShowError(ex); }
         ShowContent();
         if (!complete) { status.Text = "Aufnahme gespeichert. Der Live-Text ist unvollständig: bitte die Aufnahmen transkribieren."; return; }
@@ -506,6 +506,7 @@ public sealed class MainForm : Form
                     ? string.Join(Environment.NewLine, turns.Select(t => SpeakerLabels.Format(doc, t)))
                     : string.Join(Environment.NewLine + Environment.NewLine, texts),
                 (deepgram ? "Deepgram" : "Whisper lokal") + (separate ? " · Sprechertrennung" : ""));
+            ReadCase();
             caseStore.Save(doc);
             status.Text = "Aufnahmen transkribiert und gespeichert.";
         }

@@ -82,6 +82,10 @@ public sealed class OverviewEditor : UserControl
                 if (editor.Height != height)
                     editor.Height = height;
             };
+            // Mono's RichTextBox never raises ContentsResized; there the height follows the measured text.
+            EventHandler fit = (_, _) => editor.Height = Math.Max(52, TextRenderer.MeasureText(editor.Text, editor.Font,
+                new Size(editor.ClientSize.Width, int.MaxValue), TextFormatFlags.WordBreak | TextFormatFlags.TextBoxControl).Height + 12);
+            if (Type.GetType("Mono.Runtime") is not null) { editor.TextChanged += fit; editor.Resize += fit; }
             editor.TextChanged += (_, _) => { if (!loading) Edited?.Invoke(this, EventArgs.Empty); };
             editor.KeyDown += (_, e) =>
             {

@@ -210,7 +210,7 @@ public sealed class AiSettingsForm : Form
         // is the visual order.
         void Add(Control c) { c.Margin = new Padding(0, 0, 0, 9); root.RowCount++; root.RowStyles.Add(new RowStyle(SizeType.AutoSize)); root.Controls.Add(c, 0, root.RowCount - 1); }
         void Hint(string text) => Add(new Label { Text = text, AutoSize = true, MaximumSize = new Size(585, 0) });
-        var title = new Label { Text = "OpenAI & QUAVARIO", AutoSize = true, Font = new Font("Segoe UI", 19, FontStyle.Bold) };
+        var title = new Label { Text = "OpenAI & QUAVARIO", UseMnemonic = false, AutoSize = true, Font = new Font("Segoe UI", 19, FontStyle.Bold) };
         Add(title);
         var privacy = new Button { Text = "Datenschutzerklärung", Name = "showPrivacy" }; AppTheme.Button(privacy, "document", false);
         Add(privacy);
