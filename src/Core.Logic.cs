@@ -185,7 +185,7 @@ public static class SummaryQualityChecks
                 && Regex.IsMatch(value, @"Flug(?:reise)?.{0,45}(?:Tagen?\s+Dauer|Dauer.{0,15}Tagen?)", RegexOptions.IgnoreCase))
                 issues.Add($"{key}: Zeitpunkt und Dauer der Flugreise wurden vertauscht. Den Zeitpunkt 'vor ... Tagen' und die tatsächliche Flugdauer in Stunden getrennt wiedergeben.");
             if (Regex.IsMatch(value, @"Seheindruck|Sehvorgang|Sehvermögen|Sehkraft|Sehstörung", RegexOptions.IgnoreCase)
-                && !Regex.IsMatch(source, @"seh\w*|Aug\w*|blind|Visus|Doppelbild|verschwommen", RegexOptions.IgnoreCase))
+                && !Regex.IsMatch(source, @"seh(?!r\b)\w*|Aug\w*|blind|Visus|Doppelbild|verschwommen", RegexOptions.IgnoreCase))
                 issues.Add($"{key}: Ein Sehsymptom ist in den Quellen nicht ausdrücklich belegt. Bildhafte Aussagen im gesamten Gesprächskontext verstehen; bei Unsicherheit die kurze Originalformulierung erhalten, kein Organsymptom erfinden.");
             // Only the words gestern, heute and vorgestern are checked; the captured word must
             // then appear as a whole word in the cited sources.

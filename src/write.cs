@@ -364,7 +364,10 @@ public sealed class AiSettingsForm : Form
                 // Collect's validation errors also land here, so invalid input shows the same
                 // generic message as a failed request.
                 if (!IsDisposed)
+                {
                     status.Text = "Test nicht möglich. API-Key und Modellnamen prüfen.";
+                    status.ForeColor = Color.Firebrick;
+                }
             }
             finally
             {
