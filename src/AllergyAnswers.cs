@@ -35,10 +35,10 @@ public static class AllergyAnswers
         // denial, so nothing is changed.
         if (question + 2 < passages.Count && Qualification.IsMatch(GroundedSummary.SourceText(passages[question + 2])))
             return;
-        // Any other passage, except a repetition of the question, that mentions allergy and
+        // Any passage other than the question or one of its repetitions that mentions allergy and
         // antibiotics within 60 characters of each other counts as conflicting evidence and blocks
         // the change.
-        if (passages.Where((p, i) => i != question && !Question.IsMatch(GroundedSummary.SourceText(p).Trim())).Any(p => Antibiotic.IsMatch(GroundedSummary.SourceText(p))))
+        if (passages.Where(p => !Question.IsMatch(GroundedSummary.SourceText(p).Trim())).Any(p => Antibiotic.IsMatch(GroundedSummary.SourceText(p))))
             return;
 
         // An existing text is only rewritten where it states that there is no information on
