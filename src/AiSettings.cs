@@ -14,8 +14,7 @@ public sealed class AiSettings
     public bool DeepgramEurope { get; set; } = true;
     public string ProtectedDeepgramKey { get; set; } = "";
     public bool MedicationHints { get; set; } = true;
-    public string MedicationNames { get; set; } =
-        "Ramipril, Metformin, Amlodipin, Candesartan, Ibuprofen, Paracetamol, Pantoprazol, Bisoprolol, Atorvastatin, Salbutamol, Amoxicillin, Torasemid, Levothyroxin";
+    public string MedicationNames { get; set; } = MedicationVocabulary.Defaults;
     public string LocalModel { get; set; } = "quavario-summary";
     public string LocalServerUrl { get; set; } = "http://127.0.0.1:1234/v1/";
     public string ProtectedLocalToken { get; set; } = "";

@@ -36,7 +36,7 @@ public sealed class CaseDocument
     public string WorkingTranscript { get; set; } = "";
     public string LiveDraft { get; set; } = "";
     public string ReportModel { get; set; } = "";
-    public string ReportTemplateId { get; set; } = "free-v1";
+    public string ReportTemplateId { get; set; } = ReportTemplates.FreeId;
     public ReportSections Report { get; set; } = new();
     public List<AudioTrackInfo> AudioTracks { get; set; } = [];
     public List<TranscriptSnapshot> Originals { get; set; } = [];

@@ -15,7 +15,7 @@ public sealed class CompletedSummaryCache
     {
         // Only summaries built from this exact transcript by the given generator are cached;
         // anything else is ignored silently.
-        if (!report.IsConversationSummary || report.SourceTranscript != source || report.GeneratorVersion != "fluent-reviewed-build71") return;
+        if (!report.IsConversationSummary || report.SourceTranscript != source || report.GeneratorVersion != ConversationSummaryGenerator.Version) return;
         transcript = source;
         configuration = JsonSerializer.Serialize(settings);
         reportJson = JsonSerializer.Serialize(report);
@@ -25,7 +25,7 @@ public sealed class CompletedSummaryCache
     {
         // For providers other than OpenAI the expected model is fixed, regardless of OpenAiModel.
         string expectedModel = settings.DefaultProvider == "OpenAI" ? settings.OpenAiModel : "gpt-realtime";
-        if (template != "general-practice-summary-v2" || model != expectedModel ||
+        if (template != ReportTemplates.SummaryId || model != expectedModel ||
             source != transcript || configuration != JsonSerializer.Serialize(settings) || reportJson is null) return null;
         return JsonSerializer.Deserialize<ReportSections>(reportJson);
     }

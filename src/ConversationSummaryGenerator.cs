@@ -224,7 +224,7 @@ public sealed class ConversationSummaryGenerator
                 // appear in the evidence.
                 checkedText = Regex.Replace(
                     paragraph,
-                    @"(?<![\d-])\d{1,2}(?:[,.]\d+)?(?:\s*[-–]\s*\d{1,2}(?:[,.]\d+)?){2,3}(?![\d-])",
+                    MedicationSchedule.Pattern,
                     m =>
                     {
                         if (MedicationSchedule.IsSupported(evidence, paragraph, m, key == "Therapie")) return "";

@@ -25,7 +25,7 @@ public sealed class LocalReportGenerator
         // Over-long transcripts are refused before any model call instead of being truncated.
         if (transcript.Length > 40_000) throw new InvalidOperationException("Das Transkript ist für diesen Verarbeitungsschritt zu lang (maximal 40.000 Zeichen). Bitte in getrennte Fälle aufteilen.");
         // This template uses a separate summary generator and skips statement assignment entirely.
-        if (templateId == "general-practice-summary-v2")
+        if (templateId == ReportTemplates.SummaryId)
             return await new ConversationSummaryGenerator().GenerateAsync(transcript, model, token, connection, validationWarning);
 
         var passages = ReportEvidence.Split(transcript);

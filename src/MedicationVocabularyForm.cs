@@ -61,7 +61,7 @@ public sealed class MedicationVocabularyForm : Form {
         selection.Text = string.Join(", ", selected);
         // Shows the UTF-8 byte length against the 200-byte cap used in AddSelected, with integer
         // division. For example, 150 bytes gives 75 %. Umlauts count two bytes each.
-        count.Text = selected.Count + " Namen · Platz zu " + (System.Text.Encoding.UTF8.GetByteCount(selection.Text) * 100 / 200) + " % belegt · Aufnahme weiterhin prüfen.";
+        count.Text = selected.Count + " Namen · Platz zu " + (System.Text.Encoding.UTF8.GetByteCount(selection.Text) * 100 / MedicationVocabulary.MaxPromptBytes) + " % belegt · Aufnahme weiterhin prüfen.";
     }
 
     private void RefreshList() {
@@ -80,7 +80,7 @@ public sealed class MedicationVocabularyForm : Form {
         var value = string.Join(", ", selected.Append(item.Name));
         // Measures the joined result, including the ", " separators, before adding. A name that
         // would push the total past 200 UTF-8 bytes is refused and the list stays unchanged.
-        if (System.Text.Encoding.UTF8.GetByteCount(value) > 200) { count.Text = "Auswahl zu lang. Zunächst kürzen und nur benötigte Namen auswählen."; return; }
+        if (System.Text.Encoding.UTF8.GetByteCount(value) > MedicationVocabulary.MaxPromptBytes) { count.Text = "Auswahl zu lang. Zunächst kürzen und nur benötigte Namen auswählen."; return; }
         selected.Add(item.Name);
         UpdateSelection();
     }
