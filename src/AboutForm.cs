@@ -33,7 +33,7 @@ public sealed class AboutForm : Form {
         picture.Disposed += (_, _) => picture.Image?.Dispose();
         panel.Controls.Add(picture);
         panel.Controls.Add(new Label { Text = AppVersion.Display, AutoSize = true, Margin = new Padding(3, 3, 3, 12) });
-        panel.Controls.Add(new Label { Text = $"Medizinische Gesprächsdokumentation\nSytezo · www.sytezo.example", AutoSize = true });
+        panel.Controls.Add(new Label { Text = "Medizinische Gesprächsdokumentation\nSytezo · www.sytezo.example", AutoSize = true });
         panel.Controls.Add(new Label { Text = updateStatus, AutoSize = true, MaximumSize = new Size(460, 0), Margin = new Padding(3, 14, 3, 8) });
         Button update = new() { Text = "Nach Updates suchen" };
         AppTheme.Button(update, "refresh");

@@ -241,8 +241,8 @@ public sealed class AiSettingsForm : Form
         Hint("Verschlüsselt für dieses Windows-Benutzerkonto gespeichert. Auf einem anderen Rechner den Key erneut eingeben.");
         Hint("OpenAI · Endpunkt / Projektregion");
         region.Items.AddRange(new object[] { "Standard · api.openai.com", "Europa · eu.api.openai.com (freigeschaltetes Projekt)" });
-        // Any value other than false selects the Europe entry, index 1.
-        region.SelectedIndex = current.Europe != false ? 1 : 0;
+        // Europe selects the second entry, index 1.
+        region.SelectedIndex = current.Europe ? 1 : 0;
         Add(region);
         Hint("Die Region muss zum API-Projekt des Keys passen. Bei einem zweiten Rechner dieselbe Einstellung wie am funktionierenden Rechner wählen. QUAVARIO wechselt die Region niemals automatisch.");
         Hint("Befundauswertung · automatisch nach Aufnahmestopp oder manuell");

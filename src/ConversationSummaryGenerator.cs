@@ -101,7 +101,7 @@ public sealed class ConversationSummaryGenerator
                 // previous is set only after a successful parse, so pass 1 never reviews a draft
                 // that failed validation.
                 try { reviewed = ParseCore(transcript, content, pass == 1); previous = content; break; }
-                catch (Exception exception) when (exception is System.Text.Json.JsonException or InvalidDataException)
+                catch (Exception exception) when (exception is JsonException or InvalidDataException)
                 {
                     problem = ValidationContext.Describe(transcript, content, exception.Message);
                     if (attempt > 1) throw new InvalidDataException(

@@ -1,12 +1,4 @@
-using System.Net.Http;
-using System.Net.WebSockets;
-using System.Text.Json;
 using System.Text.RegularExpressions;
-using System.Windows.Forms;
-using NAudio.Wave;
-using Whisper.net;
-using Whisper.net.Ggml;
-using Whisper.net.LibraryLoader;
 
 namespace QUAVARIO;
 

@@ -1,5 +1,4 @@
 using System.Net.Http.Headers;
-using System.Text;
 using System.Text.Json;
 namespace QUAVARIO;
 public sealed class DeepgramTranscriber:IDisposable

@@ -2,7 +2,6 @@ using System.Text;
 using NAudio.Wave;
 using NAudio.Wave.SampleProviders;
 using Whisper.net;
-using Whisper.net.Ggml;
 
 namespace QUAVARIO;
 

@@ -24,13 +24,13 @@ public static class ReportEvidence
         return result.ToArray();
     }
     public static ReportSections Assemble(IReadOnlyList<ReportPassage> passages,string response) {
-        using JsonDocument doc=ModelJson.Parse(response); if(doc.RootElement.ValueKind!=System.Text.Json.JsonValueKind.Object) throw new InvalidDataException("Ungültige Zuordnung der Originalaussagen.");
+        using JsonDocument doc=ModelJson.Parse(response); if(doc.RootElement.ValueKind!=JsonValueKind.Object) throw new InvalidDataException("Ungültige Zuordnung der Originalaussagen.");
         var source=passages.ToDictionary(p=>p.Id,p=>p.Text); var selected=new Dictionary<string,List<int>>(); var anamnese=new List<(int,string)>(); var used=new HashSet<int>(); var symptomIds=new HashSet<int>(); var verificationIds=new HashSet<int>();
-        foreach(string section in ReportTemplates.SectionNames) { if(!doc.RootElement.TryGetProperty(section,out var array)||array.ValueKind!=System.Text.Json.JsonValueKind.Array) throw new InvalidDataException("Das Modell hat keine vollständige Zuordnung geliefert."); var ids=new List<int>();
-          foreach(var e in array.EnumerateArray()) { if(section=="Anamnese"&&e.ValueKind==System.Text.Json.JsonValueKind.Object) {
-              if(!e.TryGetProperty("id",out var idElement)||idElement.ValueKind!=System.Text.Json.JsonValueKind.Number||!idElement.TryGetInt32(out int symptomId)||!source.ContainsKey(symptomId)||!e.TryGetProperty("symptom",out var symptomElement)||symptomElement.ValueKind!=System.Text.Json.JsonValueKind.String) throw new InvalidDataException("Ungültiger Quellenverweis für ein Symptom.");
-              string symptom=symptomElement.GetString()!.Trim(); if(!e.TryGetProperty("evidenceIds",out var verificationIdsElement)||verificationIdsElement.ValueKind!=System.Text.Json.JsonValueKind.Array||verificationIdsElement.GetArrayLength()==0) throw new InvalidDataException("Bestätigende Originalaussage für das Symptom fehlt.");
-              foreach(var evidenceId in verificationIdsElement.EnumerateArray()) if(evidenceId.ValueKind!=System.Text.Json.JsonValueKind.Number||!evidenceId.TryGetInt32(out int verificationId)||!source.ContainsKey(verificationId)) throw new InvalidDataException("Ungültiger Verweis auf die bestätigende Originalaussage.");
+        foreach(string section in ReportTemplates.SectionNames) { if(!doc.RootElement.TryGetProperty(section,out var array)||array.ValueKind!=JsonValueKind.Array) throw new InvalidDataException("Das Modell hat keine vollständige Zuordnung geliefert."); var ids=new List<int>();
+          foreach(var e in array.EnumerateArray()) { if(section=="Anamnese"&&e.ValueKind==JsonValueKind.Object) {
+              if(!e.TryGetProperty("id",out var idElement)||idElement.ValueKind!=JsonValueKind.Number||!idElement.TryGetInt32(out int symptomId)||!source.ContainsKey(symptomId)||!e.TryGetProperty("symptom",out var symptomElement)||symptomElement.ValueKind!=JsonValueKind.String) throw new InvalidDataException("Ungültiger Quellenverweis für ein Symptom.");
+              string symptom=symptomElement.GetString()!.Trim(); if(!e.TryGetProperty("evidenceIds",out var verificationIdsElement)||verificationIdsElement.ValueKind!=JsonValueKind.Array||verificationIdsElement.GetArrayLength()==0) throw new InvalidDataException("Bestätigende Originalaussage für das Symptom fehlt.");
+              foreach(var evidenceId in verificationIdsElement.EnumerateArray()) if(evidenceId.ValueKind!=JsonValueKind.Number||!evidenceId.TryGetInt32(out int verificationId)||!source.ContainsKey(verificationId)) throw new InvalidDataException("Ungültiger Verweis auf die bestätigende Originalaussage.");
               // A question passage only counts when the very next passage is from a different
               // speaker, is listed as evidence, starts with an affirmation and contains no
               // negation or hedge; otherwise the symptom is dropped silently rather than moved to
@@ -44,7 +44,7 @@ public static class ReportEvidence
               // report keeps the transcript's wording and casing rather than the model's. An empty
               // or unmatched symptom goes to open questions.
               if(symptom.Length==0||symptomStart<0) { symptomIds.Add(symptomId); continue; } symptom=normalizedSource.Substring(symptomStart,normalizedSymptom.Length);
-              if(!e.TryGetProperty("duration",out var durationElement)||durationElement.ValueKind!=System.Text.Json.JsonValueKind.String||!e.TryGetProperty("durationId",out var durationIdElement)||durationIdElement.ValueKind!=System.Text.Json.JsonValueKind.Number||!durationIdElement.TryGetInt32(out int durationId)) throw new InvalidDataException("Ungültiger Quellenverweis für die Symptomdauer.");
+              if(!e.TryGetProperty("duration",out var durationElement)||durationElement.ValueKind!=JsonValueKind.String||!e.TryGetProperty("durationId",out var durationIdElement)||durationIdElement.ValueKind!=JsonValueKind.Number||!durationIdElement.TryGetInt32(out int durationId)) throw new InvalidDataException("Ungültiger Quellenverweis für die Symptomdauer.");
               // The duration must occur verbatim in its own passage. If it comes from another
               // passage, that passage must mention the symptom, or follow a question that does;
               // otherwise the duration is cleared and the symptom also goes to open questions.
@@ -54,7 +54,7 @@ public static class ReportEvidence
               // and end punctuation) is flagged for verification; it is only sent to open
               // questions if no non-history section also cites it.
               if(normalize(Regex.Replace(source[symptomId],@"^(?:\[[^\]]+\]\s*)*(?:Patient(?:in)?(?: sagt)?|Arzt(?: sagt)?|Ärztin(?: sagt)?|Sprecher \d+):\s*","",RegexOptions.IgnoreCase)).TrimEnd('.','!','?')!=normalize(symptom).TrimEnd('.','!','?')) verificationIds.Add(symptomId); continue; }
-              if(e.ValueKind!=System.Text.Json.JsonValueKind.Number||!e.TryGetInt32(out int id)||!source.ContainsKey(id)) throw new InvalidDataException("Das Modell verweist auf eine unbekannte Originalaussage."); if(!ids.Contains(id)) ids.Add(id); if(section=="Anamnese") anamnese.Add((id,source[id])); }
+              if(e.ValueKind!=JsonValueKind.Number||!e.TryGetInt32(out int id)||!source.ContainsKey(id)) throw new InvalidDataException("Das Modell verweist auf eine unbekannte Originalaussage."); if(!ids.Contains(id)) ids.Add(id); if(section=="Anamnese") anamnese.Add((id,source[id])); }
           // Every section named in ReportTemplates.SectionNames must be present as an array, or
           // the whole response is rejected.
           selected.Add(section,ids); } used=selected.Values.SelectMany(ids=>ids).ToHashSet();

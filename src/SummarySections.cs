@@ -1,6 +1,5 @@
 namespace QUAVARIO;
 
-using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 
