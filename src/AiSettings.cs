@@ -291,7 +291,7 @@ public sealed class AiSettingsForm : Form
         page.Controls.Add(actions, 0, 1);
 
         var lifetime = new CancellationTokenSource();
-        void ReportResizeTextToAvailableWidth()
+        void ResizeHintsToAvailableWidth()
         {
             // Hint labels wrap at the current content width, with a floor of 100 pixels so a very
             // narrow window does not collapse them.
@@ -301,8 +301,8 @@ public sealed class AiSettingsForm : Form
                     hintLabel.MaximumSize = new Size(width, 0);
         }
 
-        root.SizeChanged += (_, _) => ReportResizeTextToAvailableWidth();
-        Shown += (_, _) => ReportResizeTextToAvailableWidth();
+        root.SizeChanged += (_, _) => ResizeHintsToAvailableWidth();
+        Shown += (_, _) => ResizeHintsToAvailableWidth();
         // Cancelling on close aborts a connection test that is still running, so its continuation
         // finds the form disposed and skips updating controls.
         FormClosed += (_, _) => { lifetime.Cancel(); lifetime.Dispose(); };
