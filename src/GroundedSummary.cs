@@ -16,7 +16,7 @@ public static class GroundedSummary
     public static Dictionary<string, HashSet<int>> EmptyRoutes()
         => ReportTemplates.SummaryKeys.ToDictionary(k => k, _ => new HashSet<int>());
 
-    /// <summary>Reads the exact six-field schema. Unknown or missing fields are rejected before any text is examined.</summary>
+    /// <summary>Reads the exact schema of one field per summary section. Unknown or missing fields are rejected before any text is examined.</summary>
     public static Dictionary<string, HashSet<int>> ReadRoutes(string content, IReadOnlyCollection<ReportPassage> allowed)
     {
         using var json = JsonDocument.Parse(content);
@@ -25,7 +25,7 @@ public static class GroundedSummary
         var routes = EmptyRoutes();
         var valid = allowed.Select(p => p.Id).ToHashSet();
         // The field count must equal the section count, so any extra property is rejected even
-        // when all six required ones are present.
+        // when all required ones are present.
         if (json.RootElement.EnumerateObject().Count() != routes.Count)
             throw new InvalidDataException("Unerwartete Felder in der Quellenzuordnung.");
         foreach (var key in ReportTemplates.SummaryKeys)
