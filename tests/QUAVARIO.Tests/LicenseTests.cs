@@ -1,6 +1,8 @@
 using System.IO;
 using System.Net;
 
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace QUAVARIO.Tests;
 
 // Refusal paths only: no test produces a valid licence.
